@@ -32,6 +32,11 @@ namespace RestfulDowntime {
 			// Passing true saves to disk only if the repair changed something. For example, a
 			// version-2 file with an empty whitelist gets the three defaults and is saved.
 			Settings.EnsureDefaultsMigrated(true);
+			// Loading has already repaired the values in memory, so the call above finds nothing
+			// left to change; a file that was repaired on load is written here.
+			if (Settings.repairedOnLoad) {
+				Settings.Write();
+			}
 		}
 
 		public override string SettingsCategory() {
@@ -188,6 +193,10 @@ namespace RestfulDowntime {
 		/// Zero means the file carried no version, which the repair treats as older than 3.
 		/// </summary>
 		public int settingsVersion = 0;
+		/// <summary>
+		/// Set when the repair made while loading changed something, so the file can be written.
+		/// </summary>
+		internal bool repairedOnLoad;
 
 		public override void ExposeData() {
 			// The version is stamped before Look, so every saved file carries the current version.
@@ -205,7 +214,7 @@ namespace RestfulDowntime {
 			// Runs in both load phases without writeIfChanged, so loading repairs values in memory
 			// but never writes.
 			if (Scribe.mode == LoadSaveMode.PostLoadInit || Scribe.mode == LoadSaveMode.LoadingVars) {
-				EnsureDefaultsMigrated();
+				repairedOnLoad |= EnsureDefaultsMigrated();
 			}
 			base.ExposeData();
 		}

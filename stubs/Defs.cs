@@ -168,6 +168,7 @@ namespace RimWorld
     public class ThoughtStage
     {
         public string label;
+        public string description;
         public float baseMoodEffect;
     }
 

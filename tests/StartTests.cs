@@ -1,10 +1,9 @@
 /*
- * Job J1: the mod starts as the game starts it and its Harmony patches take hold.
+ * Job J1: the mod folder loads, the mod starts as the game starts it and its Harmony patches take
+ * hold.
  */
 using System.Linq;
-using System.Runtime.CompilerServices;
 using HarmonyLib;
-using RestfulDowntime;
 using RimWorld;
 using Verse;
 using Xunit;
@@ -16,16 +15,22 @@ namespace RestfulDowntime.Tests
     public class StartTests
     {
         [Fact]
-        public void CoreAppliesEveryPatchAndPriorityGoesThroughThePostfix()
+        public void StartLoadsTheModFolderAndAppliesEveryPatch()
         {
-            GameDefs.Load();
-            Current.Game = new Game();
-            RuntimeHelpers.RunClassConstructor(typeof(RestfulDowntime_Core).TypeHandle);
+            RestfulDowntimeMod mod = Host.Start(Host.NewConfigFolder());
 
+            Assert.Equal("dortarix.restfuldowntime", mod.Content.PackageId);
+            Assert.Equal("Restful Downtime", mod.SettingsCategory());
             Assert.Contains("dortarix.restfuldowntime", Harmony.GetPatchInfo(AccessTools.Method(typeof(Pawn), "Tick")).Postfixes.Select(p => p.owner));
             Assert.Contains("dortarix.restfuldowntime", Harmony.GetPatchInfo(AccessTools.Method(typeof(JobGiver_GetRest), "GetPriority")).Postfixes.Select(p => p.owner));
             Assert.Contains("dortarix.restfuldowntime", Harmony.GetPatchInfo(AccessTools.Method(typeof(JobGiver_GetRest), "TryGiveJob")).Prefixes.Select(p => p.owner));
 
+            HediffDef timer = HediffDef.Named("Hediff_RestfulDowntimeTimer");
+            Assert.IsType<HediffCompProperties_RestfulDowntimeTimer>(Assert.Single(timer.comps));
+            Assert.Equal(7f, timer.GetModExtension<RestfulDowntimeSettingsExtension>().timerMaxSeverity);
+            Assert.Equal(2, DefDatabase<ThoughtDef>.AllDefsListForReading.Count(def => def.stages.Count == 3));
+
+            Current.Game = new Game();
             Current.Game.tickManager.ticksGame = 23 * TickManager.TicksPerHour;
             Pawn pawn = PawnGenerator.GeneratePawn("Ana", true);
             Assert.Equal(5.5f, new JobGiver_GetRest().GetPriority(pawn));
