@@ -1,7 +1,7 @@
 /*
  * The example does the host's part and no more: it loads the repo root as the mod folder through
  * the stand-in, which creates the mod and runs its static constructors, then reads one command a
- * line from standard input until quit or the end of input.
+ * line from standard input until quit or the end of input, and runs them on its colony.
  */
 using System;
 using System.IO;
@@ -15,6 +15,7 @@ namespace RestfulDowntime.Example
         public static int Main()
         {
             LoadedModManager.Start(FindModFolder(), typeof(RestfulDowntimeMod).Assembly);
+            Colony colony = new Colony();
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -24,13 +25,20 @@ namespace RestfulDowntime.Example
                 {
                     continue;
                 }
-                switch (words[0])
+                if (words[0] == "quit")
                 {
-                    case "quit":
-                        return 0;
-                    default:
+                    return 0;
+                }
+                try
+                {
+                    if (!colony.Run(words))
+                    {
                         Console.WriteLine("unknown command: " + words[0]);
-                        break;
+                    }
+                }
+                catch (CommandException error)
+                {
+                    Console.WriteLine(error.Message);
                 }
             }
             return 0;

@@ -123,16 +123,16 @@ namespace Verse
     {
         public static readonly List<Mod> RunningMods = new List<Mod>();
 
+        private static bool defsLoaded;
+
         /// <summary>
         /// Loads the game's defs, then the mod folder, creates the mods' Mod subclasses and runs
-        /// their static constructors on startup, in the game's order.
+        /// their static constructors on startup, in the game's order. As the game loads its defs
+        /// and strings once a run, a later Start in the same process only creates the mods again.
         /// </summary>
         public static ModContentPack Start(string modFolder, params Assembly[] modAssemblies)
         {
-            GameDefs.Load();
-            Translator.Keyed.Clear();
             RunningMods.Clear();
-
             XmlDocument about = new XmlDocument();
             about.Load(Path.Combine(modFolder, "About", "About.xml"));
             ModContentPack content = new ModContentPack
@@ -141,7 +141,32 @@ namespace Verse
                 PackageId = about.DocumentElement["packageId"]?.InnerText,
                 Name = about.DocumentElement["name"]?.InnerText
             };
+            if (!defsLoaded)
+            {
+                defsLoaded = true;
+                GameDefs.Load();
+                LoadDefsAndStrings(modFolder, modAssemblies);
+            }
 
+            foreach (Type type in modAssemblies.SelectMany(a => a.GetTypes()))
+            {
+                if (type.IsSubclassOf(typeof(Mod)) && !type.IsAbstract)
+                {
+                    RunningMods.Add((Mod)Activator.CreateInstance(type, content));
+                }
+            }
+            foreach (Type type in modAssemblies.SelectMany(a => a.GetTypes()))
+            {
+                if (type.IsDefined(typeof(StaticConstructorOnStartupAttribute)))
+                {
+                    RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+                }
+            }
+            return content;
+        }
+
+        private static void LoadDefsAndStrings(string modFolder, Assembly[] modAssemblies)
+        {
             List<Assembly> assemblies = new List<Assembly> { typeof(Def).Assembly };
             assemblies.AddRange(modAssemblies);
             string defsFolder = Path.Combine(modFolder, "Defs");
@@ -166,22 +191,6 @@ namespace Verse
                     }
                 }
             }
-
-            foreach (Type type in modAssemblies.SelectMany(a => a.GetTypes()))
-            {
-                if (type.IsSubclassOf(typeof(Mod)) && !type.IsAbstract)
-                {
-                    RunningMods.Add((Mod)Activator.CreateInstance(type, content));
-                }
-            }
-            foreach (Type type in modAssemblies.SelectMany(a => a.GetTypes()))
-            {
-                if (type.IsDefined(typeof(StaticConstructorOnStartupAttribute)))
-                {
-                    RuntimeHelpers.RunClassConstructor(type.TypeHandle);
-                }
-            }
-            return content;
         }
     }
 

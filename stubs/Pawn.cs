@@ -605,6 +605,8 @@ namespace Verse.AI
                     return true;
                 case "Lovin":
                     return elapsed >= 2500;
+                case "Wait":
+                    return elapsed >= 250;
                 default:
                     return elapsed >= 1;
             }

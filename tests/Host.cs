@@ -1,10 +1,11 @@
 /*
  * Starts the mod the way the example does: the repo root is loaded as the mod folder through the
- * stand-in, with the settings files in a folder of the test's own.
+ * stand-in, with the settings files in a folder of the test's own, and a colony on a new game.
  */
 using System;
 using System.IO;
 using System.Linq;
+using RimWorld;
 using Verse;
 
 namespace RestfulDowntime.Tests
@@ -26,5 +27,31 @@ namespace RestfulDowntime.Tests
             LoadedModManager.Start(folder.FullName, typeof(RestfulDowntimeMod).Assembly);
             return (RestfulDowntimeMod)LoadedModManager.RunningMods.Single();
         }
+
+        /// <summary>Starts the mod, then a new game at that hour of day 1 on an empty map.</summary>
+        public static void StartColony(int hour)
+        {
+            Start(NewConfigFolder());
+            Current.Game = new Game();
+            Current.Game.tickManager.ticksGame = hour * TickManager.TicksPerHour;
+        }
+
+        /// <summary>A spawned player colonist with full needs and a bed of its own.</summary>
+        public static Pawn Colonist(string name, bool hasRestNeed)
+        {
+            Pawn pawn = GenSpawn.Spawn(PawnGenerator.GeneratePawn(name, hasRestNeed), Find.CurrentMap);
+            pawn.ownership.ClaimBed(GenSpawn.Spawn(new Building_Bed(), Find.CurrentMap));
+            return pawn;
+        }
+
+        public static void Ticks(int ticks)
+        {
+            for (int i = 0; i < ticks; i++)
+            {
+                Find.TickManager.DoSingleTick();
+            }
+        }
+
+        public static Hediff Timer(Pawn pawn) => pawn.health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("Hediff_RestfulDowntimeTimer"));
     }
 }

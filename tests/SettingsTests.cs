@@ -58,9 +58,8 @@ namespace RestfulDowntime.Tests
         [Fact]
         public void OnlyTopPriorityOrWhitelistedWorkWithinTheThresholdInterruptsRest()
         {
-            GameDefs.Load();
-            WorkTypeDef doctor = DefDatabase<WorkTypeDef>.GetNamed("Doctor");
-            WorkTypeDef cleaning = DefDatabase<WorkTypeDef>.GetNamed("Cleaning");
+            WorkTypeDef doctor = new WorkTypeDef { defName = "Doctor" };
+            WorkTypeDef cleaning = new WorkTypeDef { defName = "Cleaning" };
             RestfulDowntimeModSettings settings = new RestfulDowntimeModSettings { whitelistedWorkPriorityThreshold = 2 };
 
             Assert.True(settings.CanWorkInterruptRest(doctor, 2));
