@@ -1,10 +1,12 @@
 /*
  * The example's colony on the stand-in: Ana (rest and food needs) and Bo (no rest need), a bed
- * owned by each, Sleep slots 22:00-06:00, the game starting at 18:00. Commands run its hours and
- * change its pawns; a wrong argument throws a CommandException with one line to print.
+ * owned by each, Sleep slots 22:00-06:00, the game starting at 18:00, work priorities Firefighter 1,
+ * Doctor 3, PatientBedRest 1, Cleaning 3. Commands run its hours, change its pawns and map, and
+ * save or load it; a wrong argument throws a CommandException with one line to print.
  */
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using RimWorld;
 using Verse;
@@ -35,6 +37,10 @@ namespace RestfulDowntime.Example
             Pawn pawn = GenSpawn.Spawn(PawnGenerator.GeneratePawn(name, hasRestNeed), game.map);
             pawn.needs.food.CurLevelPercentage = 0.8f;
             pawn.ownership.ClaimBed(GenSpawn.Spawn(new Building_Bed(), game.map));
+            foreach ((string workType, int priority) in new[] { ("Firefighter", 1), ("Doctor", 3), ("PatientBedRest", 1), ("Cleaning", 3) })
+            {
+                pawn.workSettings.SetPriority(DefDatabase<WorkTypeDef>.GetNamed(workType), priority);
+            }
         }
 
         /// <summary>Runs one command; false when there is no such command.</summary>
@@ -61,6 +67,27 @@ namespace RestfulDowntime.Example
                     return true;
                 case "hurt":
                     Pawn(Arg(words, 1)).health.AddHediff(HediffDef.Named("Cut"));
+                    return true;
+                case "priority":
+                    WorkTypeDef workType = DefDatabase<WorkTypeDef>.GetNamedSilentFail(Arg(words, 2)) ?? throw new CommandException("no work type named " + words[2]);
+                    Pawn(Arg(words, 1)).workSettings.SetPriority(workType, Number(words, 3, 0, 4));
+                    return true;
+                case "fire":
+                    GenSpawn.Spawn(new Fire(), game.map);
+                    return true;
+                case "dirt":
+                    game.map.dirtyCells.Add(new IntVec3(game.map.dirtyCells.Count, 0, 0));
+                    return true;
+                case "save":
+                    game.Save(Arg(words, 1));
+                    return true;
+                case "load":
+                    string path = Arg(words, 1);
+                    if (!File.Exists(path))
+                    {
+                        throw new CommandException("no file " + path);
+                    }
+                    game.Load(path);
                     return true;
                 default:
                     return false;
@@ -90,9 +117,13 @@ namespace RestfulDowntime.Example
             string job = pawn.CurJob == null ? "none" : pawn.CurJobDef.defName + (pawn.CurJob.forceSleep ? " forced" : "");
             Hediff timer = pawn.health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("Hediff_RestfulDowntimeTimer"));
             string severity = timer == null ? "-" : timer.Severity.ToString("0.0", CultureInfo.InvariantCulture);
-            return string.Format(CultureInfo.InvariantCulture, "day {0} {1:00}:00 {2} {3} rest {4} food {5} job {6} timer {7}",
+            string thoughts = string.Concat(DefDatabase<ThoughtDef>.AllDefsListForReading
+                .Select(def => (def, state: def.Worker.CurrentState(pawn)))
+                .Where(entry => entry.state.Active)
+                .Select(entry => " thought " + entry.def.stages[entry.state.StageIndex].label));
+            return string.Format(CultureInfo.InvariantCulture, "day {0} {1:00}:00 {2} {3} rest {4} food {5} job {6} timer {7}{8}",
                 time.Day, time.HourOfDay, pawn.Name, pawn.timetable.CurrentAssignment.defName, rest,
-                Percent(pawn.needs.food.CurLevelPercentage), job, severity);
+                Percent(pawn.needs.food.CurLevelPercentage), job, severity, thoughts);
         }
 
         private static string Percent(float level) => Math.Round(level * 100f).ToString(CultureInfo.InvariantCulture) + "%";
