@@ -2,13 +2,14 @@
  * The example's colony on the stand-in: Ana (rest and food needs) and Bo (no rest need), a bed
  * owned by each, Sleep slots 22:00-06:00, the game starting at 18:00, work priorities Firefighter 1,
  * Doctor 3, PatientBedRest 1, Cleaning 3. Commands run its hours, change its pawns and map, and
- * save or load it; a wrong argument throws a CommandException with one line to print.
+ * save or load it, and open the mod's settings window and click in it; a wrong argument throws a CommandException with one line to print.
  */
 using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using RimWorld;
+using UnityEngine;
 using Verse;
 
 namespace RestfulDowntime.Example
@@ -89,6 +90,19 @@ namespace RestfulDowntime.Example
                     }
                     game.Load(path);
                     return true;
+                case "settings":
+                    Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.RunningMods.Single()));
+                    PrintFrame(null);
+                    return true;
+                case "click":
+                    Vector2 point = new Vector2(Number(words, 1, 0, 10000), Number(words, 2, 0, 10000));
+                    TopWindow();
+                    UIRoot.DrawFrame(point);
+                    PrintFrame(null);
+                    return true;
+                case "close":
+                    Find.WindowStack.TryRemove(TopWindow());
+                    return true;
                 default:
                     return false;
             }
@@ -107,6 +121,19 @@ namespace RestfulDowntime.Example
                         Console.WriteLine(Describe(pawn));
                     }
                 }
+            }
+        }
+
+        private static Window TopWindow()
+        {
+            return Find.WindowStack.Windows.LastOrDefault() ?? throw new CommandException("no window is open");
+        }
+
+        private static void PrintFrame(Vector2? click)
+        {
+            foreach (string line in UIRoot.DrawFrame(click))
+            {
+                Console.WriteLine(line);
             }
         }
 
