@@ -58,8 +58,9 @@ namespace RestfulDowntime
             }
 
             // Pawns still catching up on ordinary sleep are left to vanilla resting, with no
-            // suppression window.
-            if (!RestfulDowntimeUtility.CanSuppressSleepForTopPriorityWork(__instance))
+            // suppression window. A pawn whose category is switched off goes on to the release below.
+            if (RestfulDowntimeUtility.IsPawnCategoryEnabled(__instance)
+                && !RestfulDowntimeUtility.CanSuppressSleepForTopPriorityWork(__instance))
             {
                 RestfulDowntimeUtility.ClearSleepSuppression(__instance);
                 return;

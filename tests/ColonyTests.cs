@@ -78,17 +78,18 @@ namespace RestfulDowntime.Tests
         }
 
         [Fact]
-        public void NoForcedRestForADisabledCategoryOrWithoutABed()
+        public void SwitchingTheCategoryOffEndsForcedRestAndNoBedMeansNone()
         {
             Host.StartColony(23);
-            RestfulDowntimeMod.Settings.enableSleeplessPawnRest = false;
             Pawn bo = Host.Colonist("Bo", false);
             Pawn cy = GenSpawn.Spawn(PawnGenerator.GeneratePawn("Cy", true), Find.CurrentMap);
-
-            Host.Ticks(Hour);
-            Assert.NotEqual(JobDefOf.LayDown, bo.CurJobDef);
+            Host.Ticks(60);
+            Assert.True(bo.CurJob.forceSleep);
             Assert.NotEqual(JobDefOf.LayDown, cy.CurJobDef);
-            Assert.Null(Host.Timer(bo));
+
+            RestfulDowntimeMod.Settings.enableSleeplessPawnRest = false;
+            Host.Ticks(1);
+            Assert.NotEqual(JobDefOf.LayDown, bo.CurJobDef);
         }
 
         [Fact]
