@@ -63,6 +63,18 @@ namespace RestfulDowntime.Tests
         }
 
         [Fact]
+        public void ANoWorkScanIsKeptFor250Ticks()
+        {
+            Pawn ana = RestingFirefighter();
+            Assert.Null(RestfulDowntimeUtility.TryMakeInterruptingWorkJob(ana));
+            GenSpawn.Spawn(new Fire(), Find.CurrentMap);
+            Assert.Null(RestfulDowntimeUtility.TryMakeInterruptingWorkJob(ana));
+
+            Current.Game.tickManager.ticksGame += 250;
+            Assert.Equal(JobDefOf.BeatFire, RestfulDowntimeUtility.TryMakeInterruptingWorkJob(ana).def);
+        }
+
+        [Fact]
         public void ThoughtStageFollowsTheTimerForPawnsWithAndWithoutRest()
         {
             Host.StartColony(12);
