@@ -353,7 +353,8 @@ namespace RestfulDowntime
             {
                 IEnumerable<Thing> potentialWork = scanner.PotentialWorkThingsGlobal(pawn);
                 // When a thing-scanning giver returns no global list, the map's lister is queried
-                // with the giver's thing request; things are tried before cells.
+                // with the giver's thing request; things are tried before cells, and forbidden or
+                // unreachable targets are skipped.
                 if (potentialWork == null && scanner.def.scanThings)
                 {
                     potentialWork = pawn.Map.listerThings.ThingsMatching(scanner.PotentialWorkThingRequest);
@@ -362,7 +363,7 @@ namespace RestfulDowntime
                 {
                     foreach (Thing thing in potentialWork)
                     {
-                        if (thing != null && scanner.HasJobOnThing(pawn, thing))
+                        if (thing != null && !thing.IsForbidden(pawn) && pawn.CanReach(thing, scanner.PathEndMode, scanner.MaxPathDanger(pawn)) && scanner.HasJobOnThing(pawn, thing))
                         {
                             return scanner.JobOnThing(pawn, thing);
                         }
@@ -374,7 +375,7 @@ namespace RestfulDowntime
                 {
                     foreach (IntVec3 cell in potentialCells)
                     {
-                        if (scanner.HasJobOnCell(pawn, cell))
+                        if (!cell.IsForbidden(pawn) && pawn.CanReach(cell, scanner.PathEndMode, scanner.MaxPathDanger(pawn)) && scanner.HasJobOnCell(pawn, cell))
                         {
                             return scanner.JobOnCell(pawn, cell);
                         }

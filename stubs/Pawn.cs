@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's pawns, not the game itself: needs, timetable, work settings, health and
  * hediffs, jobs and their plain drivers, a small think tree (eating, JobGiver_GetRest, work,
- * wandering), four work givers, bed and medical-rest helpers, and thought workers.
+ * wandering), four work givers, bed and medical-rest helpers, reachability, and thought workers.
  */
 using System;
 using System.Collections.Generic;
@@ -399,6 +399,10 @@ namespace RimWorld
     {
         public virtual ThingRequest PotentialWorkThingRequest => default;
 
+        public virtual PathEndMode PathEndMode => PathEndMode.Touch;
+
+        public virtual Danger MaxPathDanger(Pawn pawn) => Danger.Deadly;
+
         public virtual IEnumerable<Thing> PotentialWorkThingsGlobal(Pawn pawn) => null;
 
         public virtual IEnumerable<IntVec3> PotentialWorkCellsGlobal(Pawn pawn) => null;
@@ -415,14 +419,14 @@ namespace RimWorld
         {
             IEnumerable<Thing> things = PotentialWorkThingsGlobal(pawn)
                 ?? (def.scanThings ? pawn.Map.listerThings.ThingsMatching(PotentialWorkThingRequest) : Enumerable.Empty<Thing>());
-            Thing thing = things.FirstOrDefault(t => HasJobOnThing(pawn, t));
+            Thing thing = things.FirstOrDefault(t => !t.IsForbidden(pawn) && pawn.CanReach(t, PathEndMode, MaxPathDanger(pawn)) && HasJobOnThing(pawn, t));
             if (thing != null)
             {
                 return JobOnThing(pawn, thing);
             }
             foreach (IntVec3 cell in PotentialWorkCellsGlobal(pawn) ?? Enumerable.Empty<IntVec3>())
             {
-                if (HasJobOnCell(pawn, cell))
+                if (!cell.IsForbidden(pawn) && pawn.CanReach(cell, PathEndMode, MaxPathDanger(pawn)) && HasJobOnCell(pawn, cell))
                 {
                     return JobOnCell(pawn, cell);
                 }
@@ -475,6 +479,20 @@ namespace Verse.AI
         None,
         Succeeded,
         InterruptForced
+    }
+
+    public enum PathEndMode
+    {
+        Touch
+    }
+
+    /// <summary>The map has no walls, so a pawn reaches every cell of its map and every thing on it.</summary>
+    public static class ReachabilityUtility
+    {
+        public static bool CanReach(this Pawn pawn, LocalTargetInfo dest, PathEndMode peMode, Danger maxDanger)
+        {
+            return pawn.Spawned && (dest.Thing == null || dest.Thing.Map == pawn.Map);
+        }
     }
 
     public class Job

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's world, not the game itself: the game and its clock (2500 ticks an hour,
  * starting at 18:00 on day 1), one map with things, beds, fires and dirty cells, spawning, pawn
- * generation, and saving and loading the game through Scribe.
+ * generation, forbidding things, and saving and loading the game through Scribe.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -102,6 +102,7 @@ namespace Verse
         private static int nextThingIdNumber = 1;
         public ThingDef def;
         public int thingIDNumber = nextThingIdNumber++;
+        internal bool forbidden;
 
         public Map Map { get; internal set; }
         public bool Spawned => Map != null;
@@ -142,6 +143,11 @@ namespace Verse
         }
 
         public List<Thing> ThingsMatching(ThingRequest request) => map.things.Where(t => t.def == request.singleDef).ToList();
+    }
+
+    public enum Danger
+    {
+        Deadly
     }
 
     public static class GenSpawn
@@ -204,6 +210,16 @@ namespace RimWorld
         {
             def = ThingDefOf.Fire;
         }
+    }
+
+    /// <summary>A thing is forbidden when the player marks it so; the map has no allowed areas, so no cell is.</summary>
+    public static class ForbidUtility
+    {
+        public static bool IsForbidden(this Thing t, Pawn pawn) => t.forbidden;
+
+        public static bool IsForbidden(this IntVec3 c, Pawn pawn) => false;
+
+        public static void SetForbidden(this Thing t, bool value, bool warnOnFail = true) => t.forbidden = value;
     }
 
     public static class GenDate

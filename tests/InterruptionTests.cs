@@ -29,6 +29,10 @@ namespace RestfulDowntime.Tests
         public void FireInterruptsForcedRestWhichResumesAfterAQuietWindow()
         {
             Pawn ana = RestingFirefighter();
+            Fire forbidden = GenSpawn.Spawn(new Fire(), Find.CurrentMap);
+            forbidden.SetForbidden(true);
+            Host.Ticks(500);
+            Assert.True(ana.CurJob.forceSleep);
             GenSpawn.Spawn(new Fire(), Find.CurrentMap);
 
             Host.Ticks(250);
@@ -37,6 +41,7 @@ namespace RestfulDowntime.Tests
             Assert.NotEqual(JobDefOf.LayDown, ana.CurJobDef);
             Host.Ticks(1000);
             Assert.True(ana.CurJob.forceSleep);
+            Assert.False(forbidden.Destroyed);
         }
 
         [Fact]
