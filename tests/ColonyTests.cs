@@ -1,5 +1,5 @@
 /*
- * Jobs J4, J5 and J6: the rest priority, forced rest and the downtime timer, through the patched
+ * The rest priority, forced rest and the downtime timer, through the patched
  * JobGiver_GetRest and Pawn.Tick as the stand-in's think tree and tick call them.
  */
 using RimWorld;

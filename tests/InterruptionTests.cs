@@ -1,5 +1,5 @@
 /*
- * Jobs J7, J8 and the saved part of J6: work that interrupts forced rest, the mood thoughts, and
+ * Work that interrupts forced rest, the mood thoughts, and
  * the timer's countdown through a save and load of the game.
  */
 using System.IO;

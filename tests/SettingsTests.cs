@@ -1,5 +1,5 @@
 /*
- * Job J3: the settings file is written on the first start, survives a write and a new start, and is
+ * The settings file is written on the first start, survives a write and a new start, and is
  * repaired on load; CanWorkInterruptRest decides which work may interrupt rest.
  */
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * Job J1: the mod folder loads, the mod starts as the game starts it and its Harmony patches take
+ * The mod folder loads, the mod starts as the game starts it and its Harmony patches take
  * hold.
  */
 using System.Linq;

@@ -1,5 +1,5 @@
 /*
- * Job J2: the settings window as the stand-in draws it, with clicks handled by the next frame.
+ * The settings window as the stand-in draws it, with clicks handled by the next frame.
  */
 using System.Collections.Generic;
 using System.IO;
